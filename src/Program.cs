@@ -42,7 +42,7 @@ namespace ConsoleApplication3
             newStream.Write(byteArray, 0, length);//写入参数
             newStream.Close();
             HttpWebResponse response = (HttpWebResponse)webReq.GetResponse();
-            return ret = response.Headers[2];
+            return ret = response.Headers["X-Subject-Token"];
         }
 
         //图片转为base64编码的字符串  
@@ -134,9 +134,9 @@ namespace ConsoleApplication3
             //将本地图片转为base64编码
             string strbaser64 = ImgToBase64String(Image.FromFile(path));
             //得到Token 
-            string token = m_PostSubmit("https://iam.cn-north-1.myhuaweicloud.com/v3/auth/tokens", requestBody);
+            string token = m_PostSubmit(Environment.GetEnvironmentVariable("IAM_ENDPOINT") ?? "https://iam.cn-north-1.myhuaweicloud.com/v3/auth/tokens", requestBody);
             const String host = "https://ocr.cn-north-1.myhuaweicloud.com/v1.0/ocr/vat-invoice";//北京一资源池
-            string aa = getResult(host, token, strbaser64);
+            string aa = getResult(Environment.GetEnvironmentVariable("OCR_ENDPOINT") ?? host, token, strbaser64);
             //将发票字符串保存为.json文件
             string pathRslt = args[4];
             Write(pathRslt, aa);

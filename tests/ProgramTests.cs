@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace ConsoleApplication3.Tests
+{
+    // Runs the built program with mono, as its users do, against stubs/huaweicloud.py on a free loopback port.
+    public class ProgramTests : IDisposable
+    {
+        static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+        static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/ConsoleApplication3.exe");
+        readonly string dir = Directory.CreateTempSubdirectory().FullName;
+        readonly int port;
+        readonly Process stub;
+
+        public ProgramTests()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            stub = Process.Start("python3", $"\"{Path.Combine(Root, "stubs/huaweicloud.py")}\" {port} alice s3cret");
+            for (int i = 0; ; i++)
+            {
+                try { new TcpClient("127.0.0.1", port).Dispose(); break; }
+                catch (SocketException) when (i < 100) { Thread.Sleep(100); }
+            }
+        }
+
+        public void Dispose()
+        {
+            stub.Kill();
+            Directory.Delete(dir, true);
+        }
+
+        // A 2x1 PNG, RGB, made here.
+        static byte[] Png()
+        {
+            return Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAIAAAB7QOjdAAAADUlEQVR4nGP4zwAE/wEHAAH/4iOeWQAAAABJRU5ErkJggg==");
+        }
+
+        int Run(string password, string image, string result)
+        {
+            var start = new ProcessStartInfo("mono") { RedirectStandardError = true };
+            foreach (var arg in new[] { Exe, "alice", password, "project-1", image, result })
+                start.ArgumentList.Add(arg);
+            start.Environment["IAM_ENDPOINT"] = $"http://127.0.0.1:{port}/v3/auth/tokens";
+            start.Environment["OCR_ENDPOINT"] = $"http://127.0.0.1:{port}/v1.0/ocr/vat-invoice";
+            using var program = Process.Start(start);
+            program.StandardError.ReadToEnd();
+            program.WaitForExit();
+            return program.ExitCode;
+        }
+
+        [Fact]
+        public void WritesTheOcrAnswerForAnImage()
+        {
+            string image = Path.Combine(dir, "invoice.png"), result = Path.Combine(dir, "result.json");
+            File.WriteAllBytes(image, Png());
+
+            Assert.Equal(0, Run("s3cret", image, result));
+            Assert.Matches("^\\{\"result\": \\{\"image_format\": \"png\", \"image_bytes\": [1-9][0-9]*\\}\\}$", File.ReadAllText(result));
+        }
+
+        [Fact]
+        public void WrongPasswordFailsAndWritesNoResult()
+        {
+            string image = Path.Combine(dir, "invoice.png"), result = Path.Combine(dir, "result.json");
+            File.WriteAllBytes(image, Png());
+
+            Assert.NotEqual(0, Run("wrong", image, result));
+            Assert.False(File.Exists(result));
+        }
+    }
+}
