@@ -14,6 +14,7 @@ namespace ConsoleApplication3.Tests
         static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
         static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/ConsoleApplication3.exe");
         readonly string dir = Directory.CreateTempSubdirectory().FullName;
+        readonly string image, result;
         readonly int port;
         readonly Process stub;
 
@@ -23,6 +24,10 @@ namespace ConsoleApplication3.Tests
             listener.Start();
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            image = Path.Combine(dir, "invoice.png");
+            result = Path.Combine(dir, "result.json");
+            // A 2x1 PNG, RGB, made here.
+            File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAIAAAB7QOjdAAAADUlEQVR4nGP4zwAE/wEHAAH/4iOeWQAAAABJRU5ErkJggg=="));
             stub = Process.Start("python3", $"\"{Path.Combine(Root, "stubs/huaweicloud.py")}\" {port} alice s3cret");
             for (int i = 0; ; i++)
             {
@@ -37,13 +42,7 @@ namespace ConsoleApplication3.Tests
             Directory.Delete(dir, true);
         }
 
-        // A 2x1 PNG, RGB, made here.
-        static byte[] Png()
-        {
-            return Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAIAAAB7QOjdAAAADUlEQVR4nGP4zwAE/wEHAAH/4iOeWQAAAABJRU5ErkJggg==");
-        }
-
-        int Run(string password, string image, string result)
+        int Run(string password)
         {
             var start = new ProcessStartInfo("mono") { RedirectStandardError = true };
             foreach (var arg in new[] { Exe, "alice", password, "project-1", image, result })
@@ -59,20 +58,14 @@ namespace ConsoleApplication3.Tests
         [Fact]
         public void WritesTheOcrAnswerForAnImage()
         {
-            string image = Path.Combine(dir, "invoice.png"), result = Path.Combine(dir, "result.json");
-            File.WriteAllBytes(image, Png());
-
-            Assert.Equal(0, Run("s3cret", image, result));
+            Assert.Equal(0, Run("s3cret"));
             Assert.Matches("^\\{\"result\": \\{\"image_format\": \"png\", \"image_bytes\": [1-9][0-9]*\\}\\}$", File.ReadAllText(result));
         }
 
         [Fact]
         public void WrongPasswordFailsAndWritesNoResult()
         {
-            string image = Path.Combine(dir, "invoice.png"), result = Path.Combine(dir, "result.json");
-            File.WriteAllBytes(image, Png());
-
-            Assert.NotEqual(0, Run("wrong", image, result));
+            Assert.NotEqual(0, Run("wrong"));
             Assert.False(File.Exists(result));
         }
     }
