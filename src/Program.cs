@@ -42,7 +42,9 @@ namespace ConsoleApplication3
             newStream.Write(byteArray, 0, length);//写入参数
             newStream.Close();
             HttpWebResponse response = (HttpWebResponse)webReq.GetResponse();
-            return ret = response.Headers["X-Subject-Token"];
+            ret = response.Headers["X-Subject-Token"];
+            response.Close();
+            return ret;
         }
 
         //图片转为base64编码的字符串  
@@ -92,9 +94,17 @@ namespace ConsoleApplication3
             StreamReader streamReaderrHeader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.Default);
             StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8"));
             string content = sr.ReadToEnd();
+            sr.Close();
+            response.Close();
 
             return content.ToString();
 
+        }
+
+        //把字符串写成JSON字符串的内容（转义反斜杠和引号）
+        public static string JsonEscape(string text)
+        {
+            return text.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         public static void Write(string path,string Result)
@@ -130,9 +140,11 @@ namespace ConsoleApplication3
             const String connorth_1 = "\",\"password\":\"";
             const String connorth_2 = "\",\"domain\":{\"name\":\"";
             const String connorth_3 = "\"}}}},\"scope\":{\"project\":{\"id\":\"";
-            string requestBody = head_user + user + connorth_1 + password + connorth_2 + user + connorth_3 + cnnorthid + "\"}}}}";
+            string requestBody = head_user + JsonEscape(user) + connorth_1 + JsonEscape(password) + connorth_2 + JsonEscape(user) + connorth_3 + JsonEscape(cnnorthid) + "\"}}}}";
             //将本地图片转为base64编码
-            string strbaser64 = ImgToBase64String(Image.FromFile(path));
+            Image image = Image.FromFile(path);
+            string strbaser64 = ImgToBase64String(image);
+            image.Dispose();
             //得到Token 
             string token = m_PostSubmit(Environment.GetEnvironmentVariable("IAM_ENDPOINT") ?? "https://iam.cn-north-1.myhuaweicloud.com/v3/auth/tokens", requestBody);
             const String host = "https://ocr.cn-north-1.myhuaweicloud.com/v1.0/ocr/vat-invoice";//北京一资源池
