@@ -91,13 +91,12 @@ namespace ConsoleApplication3
             reqStream.Write(bts, 0, len);
             reqStream.Close();
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            StreamReader streamReaderrHeader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.Default);
             StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8"));
             string content = sr.ReadToEnd();
             sr.Close();
             response.Close();
 
-            return content.ToString();
+            return content;
 
         }
 
