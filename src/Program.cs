@@ -136,10 +136,10 @@ namespace ConsoleApplication3
             //华云资源池（project ID）
             string cnnorthid = args[2];
             const String head_user = "{\"auth\":{\"identity\":{\"methods\":[\"password\"],\"password\":{\"user\":{\"name\":\"" ;
-            const String connorth_1 = "\",\"password\":\"";
-            const String connorth_2 = "\",\"domain\":{\"name\":\"";
-            const String connorth_3 = "\"}}}},\"scope\":{\"project\":{\"id\":\"";
-            string requestBody = head_user + JsonEscape(user) + connorth_1 + JsonEscape(password) + connorth_2 + JsonEscape(user) + connorth_3 + JsonEscape(cnnorthid) + "\"}}}}";
+            const String head_password = "\",\"password\":\"";
+            const String head_domain = "\",\"domain\":{\"name\":\"";
+            const String head_project = "\"}}}},\"scope\":{\"project\":{\"id\":\"";
+            string requestBody = head_user + JsonEscape(user) + head_password + JsonEscape(password) + head_domain + JsonEscape(user) + head_project + JsonEscape(cnnorthid) + "\"}}}}";
             //将本地图片转为base64编码
             Image image = Image.FromFile(path);
             string strbaser64 = ImgToBase64String(image);
@@ -147,10 +147,10 @@ namespace ConsoleApplication3
             //得到Token 
             string token = m_PostSubmit(Environment.GetEnvironmentVariable("IAM_ENDPOINT") ?? "https://iam.cn-north-1.myhuaweicloud.com/v3/auth/tokens", requestBody);
             const String host = "https://ocr.cn-north-1.myhuaweicloud.com/v1.0/ocr/vat-invoice";//北京一资源池
-            string aa = getResult(Environment.GetEnvironmentVariable("OCR_ENDPOINT") ?? host, token, strbaser64);
+            string result = getResult(Environment.GetEnvironmentVariable("OCR_ENDPOINT") ?? host, token, strbaser64);
             //将发票字符串保存为.json文件
             string pathRslt = args[4];
-            Write(pathRslt, aa);
+            Write(pathRslt, result);
 
         }
     }
